@@ -355,6 +355,14 @@ public class EWSMailDownloaderConfig
         this.lastModifiedTimeRange = lastModifiedTimeRange;
     }
 
+    public string getLogFile() {
+        return logFile;
+    }
+
+    public bool isNoConsole() {
+        return noConsole;
+    }
+
     /// <summary>
     /// Option names are matched case-insensitively and may carry one leading "/" followed by up to
     /// two "-", so "/username", "-username" and "--username" are the same option.

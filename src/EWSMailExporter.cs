@@ -345,7 +345,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                         XMLFileWriter.writeXml(metaData, metaFile, Path.GetFileName(filename), attachmentNames.ToArray());
                     }
                     m_session.incDownloadItems();
-                    m_session.incTotalBytes(filename.Length);
+                    m_session.incTotalBytes(new FileInfo(filename).Length);
                 }
 
                 //delete mail
