@@ -16,7 +16,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Tests
     {
         public readonly string dir = Directory.CreateTempSubdirectory("ews").FullName;
 
-        public string store => Path.Combine(dir, "store");
+        public string store => Directory.CreateDirectory(Path.Combine(dir, "store")).FullName;
         public string inbox => Path.Combine(store, "user@example.com", "Inbox");
         public string outDir => Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
         public string archive => Directory.CreateDirectory(Path.Combine(dir, "archive")).FullName;

@@ -26,7 +26,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                     PatternLayout layout = new PatternLayout("%-5p [%t]: %m%n");
                     layout.ActivateOptions();
                     FileAppender fileAppender = new FileAppender();
-                    fileAppender.File = config.getLogFile();
+                    fileAppender.File = System.IO.Path.GetFullPath(config.getLogFile());
                     fileAppender.Layout = layout;
                     fileAppender.ActivateOptions();
                     BasicConfigurator.Configure(fileAppender);

@@ -88,7 +88,11 @@ namespace Microsoft.Exchange.WebServices.Data
         public ExchangeCredentials Credentials { get; set; }
         public ImpersonatedUserId ImpersonatedUserId { get; set; }
 
-        internal string getStore() => Url.LocalPath;
+        internal string getStore()
+        {
+            if (!Url.IsFile || !Directory.Exists(Url.LocalPath)) throw new DirectoryNotFoundException("No mailbox store at " + Url);
+            return Url.LocalPath;
+        }
 
         internal string getPath(FolderId id)
         {
