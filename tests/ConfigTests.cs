@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Import;
-using Belveza.Security;
 using Xunit;
 
 namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Tests
@@ -24,7 +23,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Tests
             Assert.StartsWith("enc:", encrypted);
             Assert.Equal("p@ss wörd", config.getPassword());
             Assert.Equal("plain", config.getIxPass());
-            Assert.False(Utils.IsEncrypted(null));
+            Assert.Null(new EWSMailUploaderConfig().getIxPass());
         }
 
         [Fact]
