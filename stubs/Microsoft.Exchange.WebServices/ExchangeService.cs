@@ -103,7 +103,7 @@ namespace Microsoft.Exchange.WebServices.Data
             return dir;
         }
 
-        internal string getUniqueId(string path) => Path.GetRelativePath(getStore(), path).Replace('\\', '/');
+        internal string getUniqueId(string path) => Path.GetRelativePath(Url.LocalPath, path).Replace('\\', '/');
 
         public FindFoldersResults FindFolders(FolderId parentFolderId, FolderView view)
         {
