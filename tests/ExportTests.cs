@@ -110,5 +110,22 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Tests
             string file = Assert.Single(s.exported());
             Assert.Contains("name=\"Reviewed\" type=\"String\" value=\"by a\"", File.ReadAllText(Path.Combine(s.outDir, file + ".xml")));
         }
+
+        [Fact]
+        public void StartWritesTheLogFileAndRefusesAMissingPassword()
+        {
+            using TestStore s = new TestStore();
+            s.addMail("", "logged");
+            string logFile = Path.Combine(s.dir, "run.log");
+
+            Assert.Equal(0, s.export("-logfile", logFile));
+            log4net.LogManager.ResetConfiguration(typeof(EWSMailDownloaderProgram).Assembly);
+            Assert.Contains("Processing mail logged", File.ReadAllText(logFile));
+
+            Directory.Delete(s.outDir, true);
+            string[] noPassword = s.args().Where(a => a != "-password" && a != "secret").ToArray();
+            Assert.Equal(1, EWSMailDownloaderProgram.Main(noPassword));
+            Assert.Empty(s.exported());
+        }
     }
 }
