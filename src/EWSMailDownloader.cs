@@ -341,6 +341,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                             FindItemsResults<Item> items = null;
                             if (filter != null) items = service.FindItems(folderId, filter, itemView);
                             else items = service.FindItems(folderId, itemView);
+                            int removed = 0;
                             foreach (Item item in items) {
                                 try {
                                     if(session.isDownloadLimitReached()) {
@@ -348,7 +349,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                                         break;
                                     }
                                     if (item is EmailMessage) {
-                                        session.getMailExporter().ProcessEmailMessage((EmailMessage)item, folderPath, moveFolderId, totalCount, null);
+                                        if (session.getMailExporter().ProcessEmailMessage((EmailMessage)item, folderPath, moveFolderId, totalCount, null)) removed++;
                                     }
                                 }
                                 catch (Exception ex) {
@@ -363,8 +364,9 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                             }
                             // The same view is reused for every page, so its offset carries the
                             // position. A page of 100 starting at 0 continues at the offset the
-                            // server reports, for example 100.
-                            itemView.Offset = (int)items.NextPageOffset;
+                            // server reports, for example 100, less the mails of this page that
+                            // left the search by being moved, deleted or tagged.
+                            itemView.Offset = (int)items.NextPageOffset - removed;
                         }
                     }
                     catch (Exception ex) {
@@ -462,11 +464,12 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                             FindItemsResults<Item> items = null;
                             if(filter != null) items = service.FindItems(folderId, filter, itemView);
                             else items = service.FindItems(folderId, itemView);
+                            int removed = 0;
 
                             foreach (Item item in items) {
                                 try {
                                     if (item is EmailMessage) {
-                                        purgeEmailMessage(session, (EmailMessage)item, moveFolderId, folderPath);
+                                        if (purgeEmailMessage(session, (EmailMessage)item, moveFolderId, folderPath)) removed++;
                                     }
                                 }
                                 catch (Exception ex) {
@@ -479,7 +482,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                             else {
                                 if(log.IsInfoEnabled) log.Info("Going to next result page at offset " + items.NextPageOffset);
                             }
-                            itemView.Offset = (int)items.NextPageOffset;
+                            itemView.Offset = (int)items.NextPageOffset - removed;
                         }
                     }
                     catch (Exception ex) {
@@ -526,7 +529,10 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
             if(log.IsInfoEnabled) log.Info("Finishing downloading execution at " + done);
         }
         
-        private void purgeEmailMessage(EWSMailDownloadSession session, EmailMessage msg, FolderId moveFolderId, string folderPath) {
+        /// <summary>
+        /// Returns true when the mail was deleted, so it has left the folder.
+        /// </summary>
+        private bool purgeEmailMessage(EWSMailDownloadSession session, EmailMessage msg, FolderId moveFolderId, string folderPath) {
             string msgId = msg.Subject + ", " + msg.Id;
             bool byELO = config.getPurgeMethod().HasFlag(PurgeMethod.Tag);
 
@@ -550,7 +556,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                 // comes before the script hook, so such mails never reach the script.
                 if (eloValue == null || eloValue.Length == 0) {
                     if(log.IsWarnEnabled) log.Warn("Cannot purge mail " + msgId + " due to missing tag");
-                    return;
+                    return false;
                 }
                 if(session.getConfig().getEloMaskField() != null && session.getConfig().getEloMaskField().Length > 0) {
                     EloixClient.IndexServer.ObjKey objKey = new EloixClient.IndexServer.ObjKey();
@@ -566,7 +572,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
             handler.handleItem(ctx);
             if(ctx.isIgnore()) {
                 if(log.IsInfoEnabled) log.Info("Ignoring item " + msg.Subject + " due to ignore flag on context (scripting)");
-                return;
+                return false;
             }
             EloixClient.IndexServer.FindResult r = null;
             try {
@@ -577,6 +583,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                 if (r.sords.Length == 1) {
                     if(log.IsInfoEnabled) log.Info("Purging mail " + msgId);
                     msg.Delete(DeleteMode.SoftDelete);
+                    return true;
                 }
                 else if (r.sords.Length > 1) {
                     if(log.IsErrorEnabled) log.Error("Cannot purge mail item " + msgId + ", ambigous search results: " + r.sords.Length);
@@ -594,7 +601,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                     ((EloixClient.IndexServer.IXServicePortIFAuth)session.getIxConnection().Ix).findClose(r.searchId);
                 }
             }
-
+            return false;
         }
 
     }

@@ -32,8 +32,10 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
         /// <summary>
         /// The session is dereferenced throughout, so this needs an exporter built with a session.
         /// The target directory is checked before any server call, so an empty setting fails fast.
+        /// Returns true when the mail has left the folder's search: moved, deleted, or newly tagged
+        /// while tagged mails are skipped.
         /// </summary>
-        public void ProcessEmailMessage(EmailMessage msg, string folderPath, FolderId moveFolderId = null, int folderItemCount = 0, string mailboxAddress = null)
+        public bool ProcessEmailMessage(EmailMessage msg, string folderPath, FolderId moveFolderId = null, int folderItemCount = 0, string mailboxAddress = null)
         {
             if (string.IsNullOrEmpty(m_config.getTargetDir()))
             {
@@ -53,6 +55,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                 string dateformat = "yyyyMMddHHmmss";
                 string taggingId = Guid.NewGuid().ToString();
                 bool hasTag = false;
+                bool tagged = false;
 
                 ps.Add(ItemSchema.MimeContent);
                 ps.Add(ItemSchema.InternetMessageHeaders);
@@ -112,7 +115,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                 if (ctx.isIgnore())
                 {
                     if (log.IsInfoEnabled) log.Info("Ignoring item " + msg.Subject + " due to ignore flag on context (scripting)");
-                    return;
+                    return false;
                 }
                 // The mailbox address comes from the argument first, then the session mailbox,
                 // then the configured user name.
@@ -146,7 +149,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                         if (!EWSUtils.isInDateRange(modDate, m_config.getLastModifiedTimeRange()))
                         {
                             if (log.IsInfoEnabled) log.Info("\tSkipping mail. Not in modified date range (dat,dat1,dat2): " + lastMod); 
-                            return;
+                            return false;
                         }
                     }
                 }
@@ -164,8 +167,8 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                     string file = messageId.escapeFileName();
                 // "|" binds tighter than "&&", so this reads (tagging or deleteMode) and a tag
                 // property exists. An existing tag is reused, so exporting the same mail again
-                // gives the same name "<tag>_<mailbox>". Otherwise the name is the escaped
-                // UniqueId.
+                // gives the same name "<tag>_<mailbox>", escaped. Otherwise the name is the
+                // escaped UniqueId.
                 if (m_config.isTagMails() | deleteMode && m_session.epdTag != null)
                 {
                     string id = (string)EWSUtils.getExtendedPropertyValue(msg.ExtendedProperties, m_session.epdTag);
@@ -175,7 +178,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                         hasTag = true;
                     }
 
-                    file = taggingId + "_" + thisMailboxAddress;
+                    file = (taggingId + "_" + thisMailboxAddress).escapeFileName();
 
                 }
                 string targetDir = m_config.getTargetDir();
@@ -338,6 +341,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                     {
                         msg.SetExtendedProperty(m_session.epdTag, taggingId);
                         msg.Update(ConflictResolutionMode.AutoResolve);
+                        tagged = true;
                     }
                     if (m_config.isWriteMetaFiles())
                     {
@@ -352,11 +356,14 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                 if (ctx.getMoveFolder() != null)
                 {
                     msg.Move(ctx.getMoveFolder());
+                    return true;
                 }
                 else if (m_config.isDeleteMails())
                 {
                     msg.Delete(DeleteMode.SoftDelete);
+                    return true;
                 }
+                return tagged && !m_config.isReExport();
             }
 
             catch (Exception ex)
@@ -386,10 +393,10 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
         /// </summary>
         public static string escapeFileName(this string fileName)
         {
-            // Each of \ / ? : * < > becomes "_", e.g. "a/b:c" gives "a_b_c".
+            // Each of \ / ? : * < > | " becomes "_", e.g. "a/b:c" gives "a_b_c".
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-            string legalFileNameChars = "\\/?:*<>";
+            string legalFileNameChars = "\\/?:*<>|\"";
             for (int i = 0; i < fileName.Length; ++i)
             {
                 char chrFileName = fileName[i];
@@ -434,6 +441,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
             }
 
             docels.AppendChild(xmldoc.CreateElement("docfilename")).InnerText = docFileName;
+            foreach (string attFile in attFiles) docels.AppendChild(xmldoc.CreateElement("attfilename")).InnerText = attFile;
 
             xmldoc.Save(metaFile);
 

@@ -23,6 +23,11 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Tests
             Assert.Contains("name=\"Subject\" type=\"String\" value=\"hello\"", xml);
             Assert.Contains("name=\"ECMObjectID\" type=\"String\" value=\"" + tag + "\"", xml);
             Assert.Contains(tag, File.ReadAllText(mail + ".props"));
+
+            // A domain\user name without a mailbox address ends up escaped in the file name.
+            Directory.Move(Path.Combine(s.store, "user@example.com"), Path.Combine(s.store, "EXAMPLE\\user"));
+            s.export("-tagmails", "-reexport", "-username", "EXAMPLE\\user");
+            Assert.Contains(tag + "_EXAMPLE_user.eml", s.exported());
         }
 
         [Fact]
@@ -79,6 +84,11 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Tests
             Assert.Single(s.exported());
             Assert.Empty(s.mails("Inbox"));
             Assert.Equal(new[] { "a.eml" }, s.mails("Inbox/Done/2026"));
+
+            // Moving shrinks the folder between pages of 10; no mail may be passed over.
+            for (int i = 0; i < 11; i++) s.addMail("", "page" + i);
+            s.export("-movefolder", "Inbox/Done/2026");
+            Assert.Empty(s.mails("Inbox"));
         }
 
         [Fact]

@@ -14,13 +14,17 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Tests
             using TestStore s = new TestStore();
             s.addMail("", "a");
             s.addMail("Sub", "b");
+            // More mails than one page of 10, so deleting and tagging shrink the search between pages.
+            for (int i = 0; i < 11; i++) s.addMail("", "page" + i);
+            string[] all = s.mails("Inbox").Append("b.eml").OrderBy(m => m).ToArray();
             s.export("-recursive", "-metafiles", "-tagmails");
+            Assert.Equal(13, s.exported().Length);
 
             Assert.Equal(0, s.export("-recursive", "-metafiles", "-tagmails", "-purge", "-ixurl", s.outDir, "-ixuser", "u", "-ixpass", "p", "-elomaskfield", "ECMObjectID"));
 
             Assert.Empty(s.mails("Inbox"));
             Assert.Empty(s.mails("Inbox/Sub"));
-            Assert.Equal(new[] { "a.eml", "b.eml" }, s.mails("RecoverableItemsDeletions"));
+            Assert.Equal(all, s.mails("RecoverableItemsDeletions"));
         }
 
         [Fact]

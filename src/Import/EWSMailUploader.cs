@@ -113,6 +113,11 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Import
                 {
                     System.Console.Error.WriteLine("ERROR: " + e.ToString());
                 }
+                finally
+                {
+                    if (connect != null) connect.Logout();
+                    if (factory != null) factory.Done();
+                }
             }
         }
 
