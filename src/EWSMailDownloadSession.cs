@@ -109,11 +109,9 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
 
         public FolderId resolveFolder(string folderPath, bool create)
         {
-            FolderId result = null;
             // Requires a downloader and the mailbox set beforehand; the constructor allows a null
             // downloader.
-            result = downloader.resolveFolder(folderPath, mailbox, create);
-            return result;
+            return downloader.resolveFolder(folderPath, mailbox, create);
         }
 
         public FolderId getSourceFolderId()
@@ -155,13 +153,11 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
         {
             if (handler is EWSMailDownloaderHandlerNoopImpl)
             {
-                ScriptEngine engine = new ScriptEngine();
-                return engine;
+                return new ScriptEngine();
             }
             else
             {
-                EWSMailDownloaderHandlerJavaScriptImpl hnd = (EWSMailDownloaderHandlerJavaScriptImpl)handler;
-                return hnd.ScriptEngine;
+                return ((EWSMailDownloaderHandlerJavaScriptImpl)handler).ScriptEngine;
             }
         }
     }

@@ -6,7 +6,6 @@ using Microsoft.Exchange.WebServices.Data;
 using log4net.Appender;
 using log4net.Config;
 using log4net.Layout;
-using log4net.Repository.Hierarchy;
 using Jurassic;
 
 namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
@@ -17,7 +16,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
 			// Splits "from...to" on three dots. A string without "..." yields a single lower
 			// bound.
 			string[] arr = str.Split(new string[] { "..." }, StringSplitOptions.None);
-			string format = "yyyyMMddHHmmss"; ;
+			string format = "yyyyMMddHHmmss";
 			for (int i = 0; i < arr.Length; i++) {
 				string s = arr[i];
 				// Each part is right-padded with zeros to 14 digits, so an 8-digit day value gains
@@ -133,7 +132,6 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
             consoleAppender.Threshold = log4net.Core.Level.Debug;
             consoleAppender.ActivateOptions();
             
-            Logger rootLogger = (Logger)log.Logger;
             // Attaches the appender to the root logger, so every logger writes Debug and above to
             // the console. Each further call adds another appender.
             BasicConfigurator.Configure(consoleAppender);
@@ -149,7 +147,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
             PropertySet PropertySet = new PropertySet(BasePropertySet.IdOnly);
             PropertySet.Add(extendedPropertyDefinition);
 
-            Folder folder = Microsoft.Exchange.WebServices.Data.Folder.Bind(service, folderId, PropertySet);
+            Folder folder = Folder.Bind(service, folderId, PropertySet);
             string returnValue = null;
             object objvalue;
             // Returns null when the folder does not carry the property.
@@ -252,7 +250,6 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
             }
             if (config.getUserName() != null && config.getUserName().Contains("\\")) {
                 log.Info("Using NTLM auth for user " + config.getUserName());
-                string password = config.getPassword();
             }
             this.service = new ExchangeService(ExchangeVersion.Exchange2010_SP2);
             ExchangeCredentials creds = null;
@@ -277,7 +274,6 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
 
             this.service.Credentials = creds;
             service.Url = new Uri(config.getEwsURL());
-            bool check = true;
                 epdTag = new ExtendedPropertyDefinition(
                     Guid.Parse(config.getTagPropertySetId()),
                     config.getTagName(),
@@ -447,7 +443,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
             if (config.getPurgeMethod() == PurgeMethod.Tag) filter = new SearchFilter.Exists(epdTag);
             PropertySet PropertySet = new PropertySet(BasePropertySet.IdOnly);
             PropertySet.Add(FolderSchema.DisplayName);
-            Folder folder = Microsoft.Exchange.WebServices.Data.Folder.Bind(service, folderId, PropertySet);
+            Folder folder = Folder.Bind(service, folderId, PropertySet);
             folderPath = folderPath + "\\" + folder.DisplayName.Trim();
             EWSMailDownloaderContext ctx = new EWSMailDownloaderContext(session.getScriptEngine(), folder, this, session);
             ctx.setPurge(true);
@@ -521,7 +517,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
         }
         public void download() {
             init();
-            EWSMailDownloadSession session = getDownloadSession(); ;
+            EWSMailDownloadSession session = getDownloadSession();
             // init must come first: it creates the service and may set the mailbox address the
             // session reads.
             downloadFolder(session, session.getSourceFolderId(), session.getMoveFolderId(), "");

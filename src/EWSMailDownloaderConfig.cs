@@ -92,8 +92,7 @@ public class EWSMailDownloaderConfig
 	}
 
 	public string getPassword() {
-        string pwd = password;
-		return pwd;
+		return password;
 	}
 
 	public void setPassword(string password) {
@@ -291,8 +290,7 @@ public class EWSMailDownloaderConfig
     }
 
     public string getIxPass() {
-        string pwd = ixPass;
-        return pwd;
+        return ixPass;
     }
 
     public void setIxPass(string ixPass) {

@@ -19,14 +19,14 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.EWSMailDownloadSession m_session = null;
-        private Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.EWSMailDownloaderConfig m_config = null;
+        private EWSMailDownloadSession m_session = null;
+        private EWSMailDownloaderConfig m_config = null;
         
-        public EWSMailExporter(Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.EWSMailDownloadSession session = null )
+        public EWSMailExporter(EWSMailDownloadSession session = null )
         {
             m_session = session;
             if (m_session != null) m_config = m_session.getConfig();
-            else m_config = new Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.EWSMailDownloaderConfig();
+            else m_config = new EWSMailDownloaderConfig();
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
             try
             {
                 //Export Email to MIME.
-                Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.EWSJSDictionary metaData = new Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.EWSJSDictionary(m_session.getScriptEngine());
+                EWSJSDictionary metaData = new EWSJSDictionary(m_session.getScriptEngine());
                 // Starts from IdOnly and adds only what is needed, so msg.Load fetches everything
                 // in one call. Any property added here will also appear in the XML, because the
                 // metadata loop walks the loaded definitions.
@@ -345,7 +345,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                     }
                     if (m_config.isWriteMetaFiles())
                     {
-                        string metaFile = Path.Combine(new string[] { filename.ToString() + ".xml" });
+                        string metaFile = filename + ".xml";
                         XMLFileWriter.writeXml(metaData, metaFile, Path.GetFileName(filename), attachmentNames.ToArray());
                     }
                     m_session.incDownloadItems();
@@ -424,7 +424,7 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
     public class XMLFileWriter
     {
 
-        public static void writeXml(Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.EWSJSDictionary metaData, string metaFile, string docFileName, string[] attFiles)
+        public static void writeXml(EWSJSDictionary metaData, string metaFile, string docFileName, string[] attFiles)
         {
 
             System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();

@@ -52,7 +52,6 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Import
             appender.Layout = layout;
             appender.Threshold = log4net.Core.Level.Debug;
             appender.ActivateOptions();
-            log4net.Repository.Hierarchy.Logger root = (log4net.Repository.Hierarchy.Logger)log.Logger;
             log4net.Config.BasicConfigurator.Configure(appender);
         }
 
