@@ -102,9 +102,9 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
             return downloadTotalBytes;
         }
 
-        public void setDownloadTotalBytes(long downloadTotalByes)
+        public void setDownloadTotalBytes(long downloadTotalBytes)
         {
-            this.downloadTotalBytes = downloadTotalByes;
+            this.downloadTotalBytes = downloadTotalBytes;
         }
 
         public FolderId resolveFolder(string folderPath, bool create)

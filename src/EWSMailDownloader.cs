@@ -144,10 +144,10 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
         private string getFolderPath(FolderId folderId) {
             ExtendedPropertyDefinition extendedPropertyDefinition = new ExtendedPropertyDefinition(
                 0x66B5, MapiPropertyType.String);
-            PropertySet PropertySet = new PropertySet(BasePropertySet.IdOnly);
-            PropertySet.Add(extendedPropertyDefinition);
+            PropertySet propertySet = new PropertySet(BasePropertySet.IdOnly);
+            propertySet.Add(extendedPropertyDefinition);
 
-            Folder folder = Folder.Bind(service, folderId, PropertySet);
+            Folder folder = Folder.Bind(service, folderId, propertySet);
             string returnValue = null;
             object objvalue;
             // Returns null when the folder does not carry the property.
@@ -266,10 +266,10 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
                 config.setMailboxAddress(config.getUserName());
             }
             if(config.isImpersonate()) {
-                ImpersonatedUserId Impersonateduse = new ImpersonatedUserId();
-                Impersonateduse.IdType = ConnectingIdType.SmtpAddress;
-                Impersonateduse.Id = config.getMailboxAddress();
-                service.ImpersonatedUserId = Impersonateduse;
+                ImpersonatedUserId impersonatedUserId = new ImpersonatedUserId();
+                impersonatedUserId.IdType = ConnectingIdType.SmtpAddress;
+                impersonatedUserId.Id = config.getMailboxAddress();
+                service.ImpersonatedUserId = impersonatedUserId;
             }
 
             this.service.Credentials = creds;
@@ -441,9 +441,9 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport {
             // With the Tag method only mails carrying the tag are fetched. Any other method walks
             // every mail in the folder.
             if (config.getPurgeMethod() == PurgeMethod.Tag) filter = new SearchFilter.Exists(epdTag);
-            PropertySet PropertySet = new PropertySet(BasePropertySet.IdOnly);
-            PropertySet.Add(FolderSchema.DisplayName);
-            Folder folder = Folder.Bind(service, folderId, PropertySet);
+            PropertySet propertySet = new PropertySet(BasePropertySet.IdOnly);
+            propertySet.Add(FolderSchema.DisplayName);
+            Folder folder = Folder.Bind(service, folderId, propertySet);
             folderPath = folderPath + "\\" + folder.DisplayName.Trim();
             EWSMailDownloaderContext ctx = new EWSMailDownloaderContext(session.getScriptEngine(), folder, this, session);
             ctx.setPurge(true);

@@ -236,8 +236,8 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
                                     }
                                     else if (propValue is InternetMessageHeaderCollection)
                                     {
-                                        InternetMessageHeaderCollection eac = (InternetMessageHeaderCollection)propValue;
-                                        propValue = eac.ToList();
+                                        InternetMessageHeaderCollection headers = (InternetMessageHeaderCollection)propValue;
+                                        propValue = headers.ToList();
                                     }
 
 
@@ -396,12 +396,12 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport
             // Each of \ / ? : * < > | " becomes "_", e.g. "a/b:c" gives "a_b_c".
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-            string legalFileNameChars = "\\/?:*<>|\"";
+            string illegalFileNameChars = "\\/?:*<>|\"";
             for (int i = 0; i < fileName.Length; ++i)
             {
                 char chrFileName = fileName[i];
 
-                if (legalFileNameChars.IndexOf(chrFileName) != -1)
+                if (illegalFileNameChars.IndexOf(chrFileName) != -1)
                 {
                     sb.Append("_");
                 }

@@ -319,9 +319,9 @@ namespace Belveza.Runtime.Wrappers.ExchangeWS.ExportImport.Import
                 mail.MimeContent = new MimeContent("UTF-8", rawContent);
 
                 // PR_MESSAGE_FLAGS 3591 set to read (not a draft)
-                ExtendedPropertyDefinition MapiLongProperty5 = new ExtendedPropertyDefinition(3591, MapiPropertyType.Integer);
+                ExtendedPropertyDefinition messageFlags = new ExtendedPropertyDefinition(3591, MapiPropertyType.Integer);
                 // Set before Save, because that call creates the item.
-                mail.SetExtendedProperty(MapiLongProperty5, 1);
+                mail.SetExtendedProperty(messageFlags, 1);
 
                 // save in the target folder
                 mail.Save(targetFolderId);
